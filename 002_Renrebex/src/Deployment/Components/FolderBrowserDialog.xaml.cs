@@ -1,0 +1,4 @@
+namespace Renrebex.Deployment.Components
+{
+    public enum FolderBrowserRoot { SpecialFolder, Path }
+}
