@@ -1,5 +1,4 @@
 using System;
-using Renrebex.Connector.QV11.Templates;
 
 namespace QlikViewGovernanceConnector
 {

@@ -39,9 +39,14 @@ namespace brivaTro{
           });
         }
       } catch(Exception) {
-        MessageBox.Show("An error occurred retrieving the column metadata.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+        ShowColumnsError();
       }
       return columnList;
+    }
+
+    // Kept apart so that Mono, which lacks WPF, fails only this method and not GetColumns.
+    private static void ShowColumnsError() {
+        MessageBox.Show("An error occurred retrieving the column metadata.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
     }
 
     private IEnumerable<Dictionary<string,string>> GetColumnDescriptions() {

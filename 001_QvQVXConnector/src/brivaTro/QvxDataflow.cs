@@ -304,11 +304,11 @@ namespace brivaTro
             switch (technique)
             {
                 case "T1":
-                    return EncryptionUtil.CryptTechnique.T1;
+                    return EncryptionUtil.CryptTechnique.eCryptTech_T1;
                 case "T2":
-                    return EncryptionUtil.CryptTechnique.T2;
+                    return EncryptionUtil.CryptTechnique.eCryptTech_T2;
                 default:
-                    return EncryptionUtil.CryptTechnique.T0;
+                    return EncryptionUtil.CryptTechnique.eCryptTech_Legacy;
             }
         }
 

@@ -8,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using Renrebex.Deployment.ExecutionHistory;
-using Renrebex.Deployment.GlobalOptimizer;
 using Renrebex.Studio.Platform;
 using log4net;
 namespace Renrebex.Deployment
