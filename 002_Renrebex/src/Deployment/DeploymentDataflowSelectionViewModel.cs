@@ -393,6 +393,7 @@ namespace Renrebex.Deployment
                 foreach (PackagesDirectory item in e.NewItems)
                 {
                     item.OnDataflowChanged += _packagesDirectory_OnDataflowChanged;
+                    item.OnOperatorChanged += _packagesDirectory_OnOperatorChanged;
                     // New folders are shown expanded.
                     item.IsExpanded = true;
                 }
@@ -402,6 +403,7 @@ namespace Renrebex.Deployment
                 foreach (PackagesDirectory item in e.OldItems)
                 {
                     item.OnDataflowChanged -= _packagesDirectory_OnDataflowChanged;
+                    item.OnOperatorChanged -= _packagesDirectory_OnOperatorChanged;
                 }
             }
             // Raised for every kind of collection change, including Move and Reset, which are not
