@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Renrebex.Deployment;
 using Renrebex.Deployment.ExecutionHistory;
@@ -78,6 +79,61 @@ namespace brivaTro.Tests
             model.Delete.Execute(entry);
             Assert.Same(entry, deleted);
             Assert.DoesNotContain(entry, model.Executions);
+        }
+    
+        [Fact]
+        public void PackagesDirectoryListsPackagesAndTheirDataflows()
+        {
+            var folder = Path.GetDirectoryName(TestPackage.Copy());
+            var package = TestPackage.Copy();
+            Directory.CreateDirectory(Path.Combine(folder, "not-a-package"));
+            var packages = new PackagesDirectory(folder).DeploymentPackages;
+            var deployment = packages.Single(p => p.PackagePath == package);
+            Assert.DoesNotContain(packages, p => p.Name == "not-a-package");
+            Assert.Equal(new[] { "LoadSales" }, deployment.Dataflows.Select(d => d.DataflowName));
+
+            var second = Path.Combine(package, "SalesDemo...0...Other");
+            Directory.CreateDirectory(second);
+            File.Copy(Path.Combine(package, TestPackage.Flow, TestPackage.Flow + ".rpx"), Path.Combine(second, "SalesDemo...0...Other.rpx"));
+            deployment.Refresh();
+            Assert.Equal(new[] { "LoadSales", "Other" }, deployment.Dataflows.Select(d => d.DataflowName).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void ConfigurationsSelectValueSets()
+        {
+            var configurations = Utils.LoadConfigurations(new DirectoryInfo(Path.Combine(TestPackage.Stubs, "package", "configurations")));
+            Assert.Equal(new[] { "Test", "Prod" }, configurations.Single().Configuration.ValueSetNames);
+            Assert.Empty(Utils.LoadConfigurations(new DirectoryInfo("/nowhere")));
+
+            var selection = new SelectedConfigurationInfo("SalesDemo.0.Targets.xml[Prod]");
+            Assert.Equal(" --configuration SalesDemo.0.Targets.xml[Prod]", selection.GetETaskParameterString());
+            Assert.True(new SelectedConfigurationInfo("Targets.xml[Prod]").IsEmpty());
+
+            configurations.SetConfigurationSelections(selection);
+            Assert.Equal("prod", configurations.SelectedValueSetProperties["OutDir"].Value);
+            Assert.Equal("Configuration=SalesDemo.0.Targets.xml[Prod];", configurations.GetConfigurationSelectionString().GetConnectorParameterString());
+        }
+
+        [Fact]
+        public void ParameterizationIsWrittenToTheSubstitutionFile()
+        {
+            var package = TestPackage.Copy();
+            var dataflow = new Dataflow(Connection.ParseConnectionString(TestPackage.ConnectionString(package, "Configuration=SalesDemo.0.Targets.xml[Test]")));
+            bool? accepted = null;
+            var model = new ConfigureDataflowDialogViewModel(dataflow, result => accepted = result);
+            Assert.True(model.Configurations.Single().IsSelected);
+            var operators = model.Dataflows.SelectMany(d => d.Steps).SelectMany(s => s.Operators).ToList();
+            Assert.Equal(new[] { "ReadSales", "WriteSales", "WriteRegions" }, operators.Select(o => o.Name));
+
+            operators.Single(o => o.Name == "WriteSales").ParameterizableProperties.Single(p => p.Name == "WriteCustom.appName").Value = "Changed";
+            model.Accept.Execute(null);
+            Assert.True(accepted);
+            dataflow.UpdateParameterization(model.Configurations.GetConfigurationSelectionString());
+
+            var substitution = File.ReadAllText(Path.Combine(package, TestPackage.Flow, TestPackage.Flow + ".rpx-sub.xml"));
+            Assert.Contains("<value>Changed</value>", substitution);
+            Assert.Equal("SalesDemo.0.Targets.xml", dataflow.SelectedConfigurationsParameter.Single().ConfigurationFileName);
         }
     }
 }

@@ -1,0 +1,96 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace brivaTro.Tests
+{
+    public class DataflowTests
+    {
+        [Fact]
+        public void EtaskGetsTheOptions()
+        {
+            var package = TestPackage.Copy();
+            var engine = EngineWithEtask("for a; do printf '[%s]' \"$a\" >&2; done");
+            var logs = Path.Combine(package, "logs");
+            var dataflow = TestPackage.Dataflow(package,
+                "Configuration=SalesDemo.0.Targets.xml[Prod];DataflowSteps=Load,Report;Parameter=Who=A B;Parameter=Empty=;EncryptedParameter=Key=xyz;LogOutputDirectory=" + logs, engine);
+
+            Assert.True(dataflow.Execute());
+            Assert.Equal(string.Format("[-x][LoadSales][-D][{0}][-p][SalesDemo][-V][0][-l][{1}][-S][{2}.rpx-sub.xml][--configuration][SalesDemo.0.Targets.xml[Prod]]" +
+                                       "[--steps][Load,Report][--parameter][Who=A B][--parameter][Empty=][--encryptedParameter][Key=xyz]",
+                                       package, Path.Combine(logs, "LoadSales.statistics.log"), TestPackage.Flow),
+                         File.ReadAllText(Path.Combine(logs, "LoadSales.messages.log")));
+        }
+
+        [Fact]
+        public void AFailedRunKeepsTheLastTwentyLogLines()
+        {
+            var dataflow = TestPackage.Dataflow(TestPackage.Copy(), "", EngineWithEtask("i=1; while [ $i -le 25 ]; do echo \"line $i\" >&2; i=$((i+1)); done; exit 1"));
+
+            Assert.False(dataflow.Execute());
+            var lines = dataflow.Last20Errors.Split('\n');
+            Assert.StartsWith("[ ^^^  5 log lines precede the following log lines", lines[0]);
+            Assert.Equal(Enumerable.Range(6, 20).Select(i => "line " + i), lines.Skip(1).Take(20));
+            Assert.Equal(dataflow.Last20Errors, dataflow.LastError);
+        }
+
+        [Fact]
+        public void PipeOutputResolvesTheFileInOrder()
+        {
+            var package = TestPackage.Copy();
+            File.WriteAllText(Path.Combine(package, "external", "test", "other.qvx"), "other");
+            var test = Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(package, "external", "test", "regions.qvx")));
+
+            // The configuration's folder and file name; a parameter gives way to the configuration.
+            Assert.Equal(test, Output(TestPackage.Dataflow(package, "Configuration=SalesDemo.0.Targets.xml[Test]")));
+            Assert.Equal(test, Output(TestPackage.Dataflow(package, "Configuration=SalesDemo.0.Targets.xml[Test];Parameter=RegionsFile=other.qvx")));
+            // Without a configuration the parameters give both.
+            Assert.Equal("other", Output(TestPackage.Dataflow(package, "Parameter=OutDir=test;Parameter=RegionsFile=other.qvx")));
+            Assert.Null(Output(TestPackage.Dataflow(package, "Parameter=OutDir=nowhere")));
+
+            // The operator properties of the substitution file come last.
+            var substitution = Path.Combine(package, TestPackage.Flow, TestPackage.Flow + ".rpx-sub.xml");
+            File.WriteAllText(substitution, File.ReadAllText(substitution).Replace("<defaultValue>regions.qvx</defaultValue><value />", "<defaultValue>regions.qvx</defaultValue><value>other.qvx</value>"));
+            var dataflow = TestPackage.Dataflow(package, "Configuration=SalesDemo.0.Targets.xml[Test]");
+            Assert.True(dataflow.Execute());
+            Assert.Equal("other", Output(dataflow));
+        }
+
+        [Fact]
+        public void RuleCodeGivesTheColumns()
+        {
+            var columns = new QvOperator
+            {
+                RuleCode = "[1] = {\n [[=[FieldName]=]] = [=[Id]=],\n [[=[Type]=]] = [=[QVX_SIGNED_INTEGER]=],\n [[=[Extent]=]] = [=[QVX_FIX]=],\n" +
+                           " [[=[NullRepresentation]=]] = [=[QVX_NULL_FLAG_SUPPRESS_DATA]=],\n [[=[BigEndian]=]] = [=[True]=],\n [[=[CodePage]=]] = [=[1252]=],\n [[=[ByteWidth]=]] = [=[8]=]\n},\n" +
+                           "[2] = {\n [[=[FieldName]=]] = [=[Name]=],\n [[=[Type]=]] = [=[QVX_TEXT]=],\n [[=[Extent]=]] = [=[QVX_COUNTED]=],\n" +
+                           " [[=[NullRepresentation]=]] = [=[QVX_NULL_NEVER]=],\n [[=[BigEndian]=]] = [=[false]=],\n [[=[CodePage]=]] = [=[65001]=],\n [[=[ByteWidth]=]] = [=[4]=]\n}"
+            }.GetColumns().ToList();
+
+            Assert.Equal(new[] { "Id", "Name" }, columns.Select(c => c.FieldName));
+            Assert.Equal(QvQVXConnector.QvxFieldType.QVX_SIGNED_INTEGER, columns[0].Type);
+            Assert.Equal(QvQVXConnector.QvxFieldExtent.QVX_FIX, columns[0].Extent);
+            Assert.Equal(QvQVXConnector.QvxNullRepresentation.QVX_NULL_FLAG_SUPPRESS_DATA, columns[0].NullRepresentation);
+            Assert.True(columns[0].BigEndian);
+            Assert.Equal("8", columns[0].ByteWidth);
+            Assert.False(columns[1].BigEndian);
+            Assert.Equal("65001", columns[1].CodePage);
+        }
+
+        private static string Output(QvxDataflow dataflow)
+        {
+            var output = new MemoryStream();
+            return dataflow.PipeOutput("Report.WriteRegions", output) ? Encoding.UTF8.GetString(output.ToArray()) : null;
+        }
+
+        /// <summary>A copy of stubs/engine whose etask runs the given shell code.</summary>
+        private static string EngineWithEtask(string code)
+        {
+            var engine = TestPackage.Copy("engine");
+            File.WriteAllText(Path.Combine(engine, "bin", "etask.exe"), "#!/bin/sh\n" + code + "\n");
+            return engine;
+        }
+    }
+}
