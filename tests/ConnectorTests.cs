@@ -17,7 +17,7 @@ namespace brivaTro.Tests
             var package = TestPackage.Copy();
             using (var connector = new Connector())
             {
-                Assert.Equal(QvxResult.QVX_OK, connector.Connect(TestPackage.ConnectionString(package, "Configuration=SalesDemo.0.Targets.xml[Test]")).Result);
+                Assert.Equal(QvxResult.QVX_OK, connector.Connect(TestPackage.ConnectionString(package, "Configuration=SalesDemo.0.Targets.xml[Test];TraceFile=" + Path.Combine(package, "trace.log"))).Result);
 
                 var tables = connector.Execute("TABLES");
                 Assert.Contains("Load.WriteSales", tables);
@@ -31,6 +31,8 @@ namespace brivaTro.Tests
                 Assert.Equal(QvxResult.QVX_OK, connector.Send(new QvxRequest { Command = QvxCommand.QVX_TERMINATE }).Result);
                 Assert.True(connector.Main.Wait(10000));
             }
+            Assert.True(File.Exists(Path.Combine(package, "trace.log")));
+            Assert.True(File.Exists(Path.Combine(Renrebex.Deployment.Utils.GetUserAppDataPath(), "brivaTro.log")));
 
             var history = new DataflowExecutionLogger();
             history.Load();

@@ -25,6 +25,24 @@ namespace brivaTro.Tests
         }
 
         [Fact]
+        public void ConfigRunsTheParameterizerFirst()
+        {
+            var package = TestPackage.Copy();
+            var engine = EngineWithEtask("echo \"$EXTRA $*\" >&2");
+            var datascript = Path.Combine(engine, "bin", "datascript.exe");
+            File.WriteAllText(datascript, "#!/bin/sh\necho \"$@\"\n" + File.ReadAllText(datascript));
+            var config = Path.Combine(package, "configurations", "SalesDemo.0.Targets.xml");
+            var dataflow = TestPackage.Dataflow(package, "Config=" + config + ";ValueSet=Prod;ParamValue=OutDir=x;EnvValue=EXTRA=extra", engine);
+
+            Assert.True(dataflow.Execute());
+            Assert.Contains("-s Prod", dataflow.Last20Errors);
+            Assert.Contains("-p OutDir x", dataflow.Last20Errors);
+            var messages = File.ReadAllText(Path.Combine(package, "external", "LoadSales.messages.log"));
+            Assert.StartsWith("extra ", messages);
+            Assert.Contains("-S " + TestPackage.Flow + ".rpx-sub-exp.xml", messages);
+        }
+
+        [Fact]
         public void AFailedRunKeepsTheLastTwentyLogLines()
         {
             var dataflow = TestPackage.Dataflow(TestPackage.Copy(), "", EngineWithEtask("i=1; while [ $i -le 25 ]; do echo \"line $i\" >&2; i=$((i+1)); done; exit 1"));
