@@ -46,7 +46,7 @@ namespace brivaTro{
 
     // Kept apart so that Mono, which lacks WPF, fails only this method and not GetColumns.
     private static void ShowColumnsError() {
-        MessageBox.Show("An error occurred retrieving the column metadata.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+      MessageBox.Show("An error occurred retrieving the column metadata.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
     }
 
     private IEnumerable<Dictionary<string,string>> GetColumnDescriptions() {
