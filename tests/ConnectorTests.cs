@@ -94,7 +94,7 @@ namespace brivaTro.Tests
             {
                 using (var data = new DataPipe(name + "-data"))
                 {
-                    return Send(new QvxRequest { Command = QvxCommand.QVX_EXECUTE, Parameters = new[] { query, name + "-data" } });
+                    return SendExecute(query);
                 }
             }
 
@@ -103,12 +103,17 @@ namespace brivaTro.Tests
             {
                 using (var data = new DataPipe(name + "-data"))
                 {
-                    var reply = Send(new QvxRequest { Command = QvxCommand.QVX_EXECUTE, Parameters = new[] { query[0], name + "-data" }.Concat(query.Skip(1)).ToArray() });
-                    Assert.Equal(QvxResult.QVX_OK, reply.Result);
+                    Assert.Equal(QvxResult.QVX_OK, SendExecute(query).Result);
                     var received = new MemoryStream();
                     data.GetStream().CopyTo(received);
                     return Encoding.UTF8.GetString(received.ToArray());
                 }
+            }
+
+            /// <summary>EXECUTE with the query, the data pipe's name, then any extra parameters.</summary>
+            private QvxReply SendExecute(params string[] query)
+            {
+                return Send(new QvxRequest { Command = QvxCommand.QVX_EXECUTE, Parameters = new[] { query[0], name + "-data" }.Concat(query.Skip(1)).ToArray() });
             }
 
             public void Dispose()
