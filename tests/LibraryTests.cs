@@ -47,6 +47,31 @@ namespace brivaTro.Tests
         }
 
         [Fact]
+        public void PackageFolderDialogOrdersRemovesAndAcceptsDataflows()
+        {
+            var package = TestPackage.Copy();
+            string first = Path.GetDirectoryName(package), second = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            PackagePathUtils.SetPackagePaths(new[] { first, second });
+            bool? accepted = null;
+            var model = new DeploymentDataflowSelectionDialogViewModel(ApplicationMode.Standalone, result => accepted = result);
+            Assert.Equal(new[] { first, second }, model.PackagesDirectoryCollection.Select(d => d.DirectoryPath));
+
+            model.SelectedItem = model.PackagesDirectoryCollection[1];
+            model.MoveUp.Execute(null);
+            Assert.Equal(new[] { second, first }, new Settings().PackageList.Cast<string>());
+            model.RemovePath.Execute(null);
+            Assert.Equal(new[] { first }, model.PackagesDirectoryCollection.Select(d => d.DirectoryPath));
+            Assert.Equal(new[] { first }, new Settings().PackageList.Cast<string>());
+
+            var dataflow = model.PackagesDirectoryCollection[0].DeploymentPackages.Single(p => p.PackagePath == package).Dataflows.Single();
+            model.SelectedItem = dataflow;
+            Assert.True(model.Accept.CanExecute(null));
+            model.Accept.Execute(null);
+            Assert.True(accepted);
+            Assert.False(new DeploymentDataflowSelectionDialogViewModel(ApplicationMode.QvxConnector, result => { }) { SelectedItem = dataflow }.Accept.CanExecute(null));
+        }
+
+        [Fact]
         public void ExecutionHistoryIsSavedLoadedAndUpdated()
         {
             var name = "flow-" + Guid.NewGuid();

@@ -1260,7 +1260,7 @@ namespace Renrebex.Deployment
                 {
                     string connectionParameterName;
                     var connectFolderPath = GetConnectionFolderPath(document, out connectionParameterName);
-                    var operatorFilePath = Path.Combine(connectFolderPath, operatorNodeList[0].Attributes["fileName"].Value);
+                    var operatorFilePath = connectFolderPath != null ? Path.Combine(connectFolderPath, operatorNodeList[0].Attributes["fileName"].Value) : operatorNodeList[0].Attributes["fileName"].Value;
 
                     var pageNode = document.SelectNodes("//page");
                     
