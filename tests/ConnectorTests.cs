@@ -40,6 +40,20 @@ namespace brivaTro.Tests
         }
 
         [Fact]
+        public void GovernanceConnectorServesAPackage()
+        {
+            using (var connector = new Connector(QlikViewGovernanceConnector.Program.Main))
+            {
+                Assert.Equal(QvxResult.QVX_OK, connector.Connect(TestPackage.ConnectionString(TestPackage.Copy())).Result);
+                var tables = connector.Execute("TABLES");
+                Assert.Contains("Load.WriteSales", tables);
+                Assert.Contains("Report.WriteRegions", tables);
+                connector.Send(new QvxRequest { Command = QvxCommand.QVX_TERMINATE });
+                Assert.True(connector.Main.Wait(10000));
+            }
+        }
+
+        [Fact]
         public void ErrorsAreReplied()
         {
             var package = TestPackage.Copy();
@@ -65,7 +79,8 @@ namespace brivaTro.Tests
         }
 
         /// <summary>
-        /// Plays QlikView's part against brivaTro.Program.Main, run on a task of this process.
+        /// Plays QlikView's part against a connector's Main (brivaTro.Program.Main unless another
+        /// is given), run on a task of this process.
         /// </summary>
         private class Connector : IDisposable
         {
@@ -73,10 +88,10 @@ namespace brivaTro.Tests
             private readonly CommandPipe pipe;
             public readonly Task Main;
 
-            public Connector()
+            public Connector(Action<string[]> main = null)
             {
                 pipe = new CommandPipe(name);
-                Main = Task.Run(() => Program.Main(new[] { name }));
+                Main = Task.Run(() => (main ?? Program.Main)(new[] { name }));
             }
 
             public QvxReply Send(QvxRequest request)
