@@ -84,10 +84,14 @@ namespace brivaTro.Tests
                 RuleCode = "[1] = {\n [[=[FieldName]=]] = [=[Id]=],\n [[=[Type]=]] = [=[QVX_SIGNED_INTEGER]=],\n [[=[Extent]=]] = [=[QVX_FIX]=],\n" +
                            " [[=[NullRepresentation]=]] = [=[QVX_NULL_FLAG_SUPPRESS_DATA]=],\n [[=[BigEndian]=]] = [=[True]=],\n [[=[CodePage]=]] = [=[1252]=],\n [[=[ByteWidth]=]] = [=[8]=]\n},\n" +
                            "[2] = {\n [[=[FieldName]=]] = [=[Name]=],\n [[=[Type]=]] = [=[QVX_TEXT]=],\n [[=[Extent]=]] = [=[QVX_COUNTED]=],\n" +
-                           " [[=[NullRepresentation]=]] = [=[QVX_NULL_NEVER]=],\n [[=[BigEndian]=]] = [=[false]=],\n [[=[CodePage]=]] = [=[65001]=],\n [[=[ByteWidth]=]] = [=[4]=]\n}"
+                           " [[=[NullRepresentation]=]] = [=[QVX_NULL_NEVER]=],\n [[=[BigEndian]=]] = [=[false]=],\n [[=[CodePage]=]] = [=[65001]=],\n [[=[ByteWidth]=]] = [=[4]=]\n},\n" +
+                           // Several pairs on one line.
+                           "[3] = {[[=[FieldName]=]] = [=[Total]=], [[=[Type]=]] = [=[QVX_IEEE_REAL]=], [[=[Extent]=]] = [=[QVX_FIX]=], [[=[NullRepresentation]=]] = [=[QVX_NULL_NEVER]=]," +
+                           " [[=[BigEndian]=]] = [=[false]=], [[=[CodePage]=]] = [=[1252]=], [[=[ByteWidth]=]] = [=[8]=]}"
             }.GetColumns().ToList();
 
-            Assert.Equal(new[] { "Id", "Name" }, columns.Select(c => c.FieldName));
+            Assert.Equal(new[] { "Id", "Name", "Total" }, columns.Select(c => c.FieldName));
+            Assert.Equal(QvQVXConnector.QvxFieldType.QVX_IEEE_REAL, columns[2].Type);
             Assert.Equal(QvQVXConnector.QvxFieldType.QVX_SIGNED_INTEGER, columns[0].Type);
             Assert.Equal(QvQVXConnector.QvxFieldExtent.QVX_FIX, columns[0].Extent);
             Assert.Equal(QvQVXConnector.QvxNullRepresentation.QVX_NULL_FLAG_SUPPRESS_DATA, columns[0].NullRepresentation);

@@ -3,13 +3,14 @@ using System.Threading;
 namespace QvQVXConnector
 {
     /// <summary>
-    /// Counts running tasks and, once locked down, refuses new ones. ++ and -- on a volatile field
-    /// are not atomic, so concurrent callers can lose counts.
+    /// Counts running tasks and, once locked down, refuses new ones. The count changes atomically,
+    /// so concurrent callers lose no counts.
     /// </summary>
     internal class TaskCounter
     {
         private volatile int tasks;
         private volatile bool lockdown;
+        private readonly object decrementLock = new object();
 
         public TaskCounter()
         {
@@ -22,16 +23,20 @@ namespace QvQVXConnector
             {
                 throw new System.InvalidOperationException("Tasks are in lockdown: no new tasks can be created.");
             }
-            return ++tasks;
+            return Interlocked.Increment(ref tasks);
 
         }
 
         public int Decrement()
         {
-            // Decrementing at zero throws rather than going negative.
-            if (tasks > 0)
+            // Decrementing at zero throws rather than going negative. Decrements take turns, and
+            // an Increment in between only raises the count, so the check holds.
+            lock (decrementLock)
             {
-                return --tasks;
+                if (tasks > 0)
+                {
+                    return Interlocked.Decrement(ref tasks);
+                }
             }
             throw new System.InvalidOperationException("Couldn't remove task: already at zero.");
         }

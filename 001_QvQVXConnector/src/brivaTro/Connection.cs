@@ -181,10 +181,11 @@ namespace brivaTro
         /// </summary>
         public void Execute(string wiqlQuery, string dataPipeName, string extraParamters, Action<QvxResult, string, string> pipeSendCallback)
         {
+            DataPipe dataPipe = null;
             try
             {
                 // Open our end of the named pipe.
-                var dataPipe = DataPipe.Connect(dataPipeName);
+                dataPipe = DataPipe.Connect(dataPipeName);
                 var pipeStream = dataPipe.GetStream();
 
                 // The optional pause runs after the pipe is connected but before anything is
@@ -318,6 +319,11 @@ namespace brivaTro
             }
             catch (Exception e)
             {
+                // The pipe is closed on every failure, so the reader sees end of data.
+                if (dataPipe != null)
+                {
+                    dataPipe.Dispose();
+                }
                 EventLogUtils.LogError(e.Message);
                 if (e is PleaseSendQvxReplyException)
                 {
@@ -625,8 +631,8 @@ namespace brivaTro
         }
 
         /// <summary>
-        /// Only IOException, such as the reader closing the pipe early, is swallowed. Other worker
-        /// exceptions escape on the callback thread.
+        /// Worker exceptions are logged here: an IOException, such as the reader closing the pipe
+        /// early, as debug, any other as an error, so that none escapes on the callback thread.
         /// </summary>
         private void InternalTransmitColumnsListCallback(IAsyncResult result)
         {
@@ -638,6 +644,10 @@ namespace brivaTro
             catch (IOException ioException)
             {
                 Logger.DebugFormat("There was a {0} sending columns list across the pipe: {1}", ioException.GetType(), ioException.Message);
+            }
+            catch (Exception exception)
+            {
+                Logger.Error("There was an error sending columns list across the pipe.", exception);
             }
             Logger.Debug("Data thread reporting in from columns transmission callback: asynchronous call completed.");
         }

@@ -51,14 +51,15 @@ namespace brivaTro{
 
     private IEnumerable<Dictionary<string,string>> GetColumnDescriptions() {
       // Each match is one numbered entry such as [1] = {[[=[FieldName]=]] = [=[Amount]=], ...}. A
-      // value stops at the first comma or ']'.
+      // name stops at the first ']=]]' and a value at the first comma or ']', so several pairs may
+      // share a line.
       Regex regex = new Regex(
         @"\[\s?(?<index>\d+)\s?\]\s?=\s?" +
           @"{[.\n]*" +
             @"(?:" +
               @"\s*\[\s*" +
                 @"\[=\[" +
-                   @"(?<param>.+)" +
+                   @"(?<param>.+?)" +
                 "\\]=\\]\\s*]" +
                 @"\s*=\s*" +
                 @"{?" +

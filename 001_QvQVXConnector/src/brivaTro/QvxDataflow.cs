@@ -377,15 +377,15 @@ namespace brivaTro
                             //Make and execute the delegate:
                             doLEFSSP doLEFS = (doLEFSSP)Marshal.GetDelegateForFunctionPointer(func, typeof(doLEFSSP)); //required cast off an IntPtr for a C# delegate (function pointer)
                             doLEFS(); //This call will block the UI until complete
-                            
-                            // Unload the library before restoring the search directory. An empty
-                            // saved value resets the directory to the default search order by
-                            // passing null.
-                            NativeMethods.FreeLibrary(doLef);
-
-                            //Reset the dll path
-                            NativeMethods.SetDllDirectory(t_OriginalValue.Length > 0 ? t_OriginalValue.ToString() : null);
                         }
+
+                        // Unload the library before restoring the search directory. An empty
+                        // saved value resets the directory to the default search order by
+                        // passing null.
+                        NativeMethods.FreeLibrary(doLef);
+
+                        //Reset the dll path
+                        NativeMethods.SetDllDirectory(t_OriginalValue.Length > 0 ? t_OriginalValue.ToString() : null);
                     }
                 }
             }
