@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace brivaTro.Tests
@@ -30,16 +32,35 @@ namespace brivaTro.Tests
             var package = TestPackage.Copy();
             var engine = EngineWithEtask("echo \"$EXTRA $*\" >&2");
             var datascript = Path.Combine(engine, "bin", "datascript.exe");
-            File.WriteAllText(datascript, "#!/bin/sh\necho \"$@\"\n" + File.ReadAllText(datascript));
+            // Its standard error overflows the pipe before its standard output ends.
+            File.WriteAllText(datascript, "#!/bin/sh\necho \"$@\"\n" + TestPackage.FloodStandardError + File.ReadAllText(datascript));
             var config = Path.Combine(package, "configurations", "SalesDemo.0.Targets.xml");
             var dataflow = TestPackage.Dataflow(package, "Config=" + config + ";ValueSet=Prod;ParamValue=OutDir=x;EnvValue=EXTRA=extra", engine);
 
-            Assert.True(dataflow.Execute());
+            var run = Task.Run(() => dataflow.Execute());
+            Assert.True(run.Wait(30000) && run.Result);
             Assert.Contains("-s Prod", dataflow.Last20Errors);
             Assert.Contains("-p OutDir x", dataflow.Last20Errors);
             var messages = File.ReadAllText(Path.Combine(package, "external", "LoadSales.messages.log"));
             Assert.StartsWith("extra ", messages);
             Assert.Contains("-S " + TestPackage.Flow + ".rpx-sub-exp.xml", messages);
+        }
+
+        [Fact]
+        public void NamesWithSpacesReachTheToolsWhole()
+        {
+            var package = TestPackage.Copy();
+            var flow = TestPackage.Flow.Replace("LoadSales", "Load Sales");
+            Directory.Move(Path.Combine(package, TestPackage.Flow), Path.Combine(package, flow));
+            File.Move(Path.Combine(package, flow, TestPackage.Flow + ".rpx"), Path.Combine(package, flow, flow + ".rpx"));
+            File.Move(Path.Combine(package, flow, TestPackage.Flow + ".rpx-sub.xml"), Path.Combine(package, flow, flow + ".rpx-sub.xml"));
+            var connectionString = TestPackage.ConnectionString(package, "", EngineWithEtask("for a; do printf '[%s]' \"$a\" >&2; done")).Replace("LoadSales", "Load Sales");
+            var dataflow = new QvxDataflow(Connection.ParseConnectionString(connectionString));
+
+            // eflowsubst fails unless it gets the .rpx file name as one argument.
+            dataflow.UpdateSubstitutionFile();
+            Assert.True(dataflow.Execute());
+            Assert.StartsWith("[-x][Load Sales][-D]", File.ReadAllText(Path.Combine(package, "external", "Load Sales.messages.log")));
         }
 
         [Fact]
@@ -99,6 +120,39 @@ namespace brivaTro.Tests
             Assert.Equal("8", columns[0].ByteWidth);
             Assert.False(columns[1].BigEndian);
             Assert.Equal("65001", columns[1].CodePage);
+        }
+
+        [Fact]
+        public void FileChangesAreReportedOnce()
+        {
+            var package = TestPackage.Copy();
+            var flow = Path.Combine(package, TestPackage.Flow);
+            int dataflowChanges = 0, operatorChanges = 0;
+            var dataflow = new QvxDataflow(package, flow);
+            dataflow.OnDataflowChanged += (s, e) => Interlocked.Increment(ref dataflowChanges);
+            dataflow.OnOperatorChanged += (s, e) => Interlocked.Increment(ref operatorChanges);
+            Assert.Equal(2, dataflow.WriteOperators.Count);
+
+            // Each change of the .rpx reloads the operators and watches their files anew.
+            for (var i = 1; i <= 2; i++)
+            {
+                File.AppendAllText(Path.Combine(flow, TestPackage.Flow + ".rpx"), " ");
+                Settle(() => dataflowChanges >= i);
+            }
+            File.AppendAllText(Path.Combine(flow, "Load.WriteSales.opx"), " ");
+            Settle(() => operatorChanges >= 1);
+            Assert.Equal(2, dataflowChanges);
+            Assert.Equal(1, operatorChanges);
+        }
+
+        /// <summary>Waits up to ten seconds for the condition, then a second more for late events.</summary>
+        private static void Settle(Func<bool> condition)
+        {
+            for (var waited = 0; !condition() && waited < 10000; waited += 100)
+            {
+                Thread.Sleep(100);
+            }
+            Thread.Sleep(1000);
         }
 
         private static string Output(QvxDataflow dataflow)

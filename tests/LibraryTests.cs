@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Renrebex.Deployment;
 using Renrebex.Deployment.ExecutionHistory;
 using Renrebex.Deployment.Properties;
@@ -144,7 +145,11 @@ namespace brivaTro.Tests
         public void ParameterizationIsWrittenToTheSubstitutionFile()
         {
             var package = TestPackage.Copy();
-            var dataflow = new Dataflow(Connection.ParseConnectionString(TestPackage.ConnectionString(package, "Configuration=SalesDemo.0.Targets.xml[Test]")));
+            // eflowsubst overflows its standard error pipe.
+            var engine = TestPackage.Copy("engine");
+            var eflowsubst = Path.Combine(engine, "bin", "eflowsubst.exe");
+            File.WriteAllText(eflowsubst, "#!/bin/sh\n" + TestPackage.FloodStandardError + File.ReadAllText(eflowsubst));
+            var dataflow = new Dataflow(Connection.ParseConnectionString(TestPackage.ConnectionString(package, "Configuration=SalesDemo.0.Targets.xml[Test]", engine)));
             bool? accepted = null;
             var model = new ConfigureDataflowDialogViewModel(dataflow, result => accepted = result);
             Assert.True(model.Configurations.Single().IsSelected);
@@ -154,7 +159,7 @@ namespace brivaTro.Tests
             operators.Single(o => o.Name == "WriteSales").ParameterizableProperties.Single(p => p.Name == "WriteCustom.appName").Value = "Changed";
             model.Accept.Execute(null);
             Assert.True(accepted);
-            dataflow.UpdateParameterization(model.Configurations.GetConfigurationSelectionString());
+            Assert.True(Task.Run(() => dataflow.UpdateParameterization(model.Configurations.GetConfigurationSelectionString())).Wait(30000));
 
             var substitution = File.ReadAllText(Path.Combine(package, TestPackage.Flow, TestPackage.Flow + ".rpx-sub.xml"));
             Assert.Contains("<value>Changed</value>", substitution);

@@ -15,6 +15,9 @@ namespace brivaTro.Tests
     {
         public const string Flow = "SalesDemo...0...LoadSales";
 
+        /// <summary>Shell code that writes 200 KB to standard error, more than a pipe holds.</summary>
+        public const string FloodStandardError = "i=0; while [ $i -lt 1000 ]; do printf '%0200d\\n' 0 >&2; i=$((i+1)); done\n";
+
         public static readonly string Stubs = FindStubs(AppDomain.CurrentDomain.BaseDirectory);
 
         public static string Copy(string stub = "package")

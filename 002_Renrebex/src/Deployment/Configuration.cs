@@ -30,7 +30,7 @@ namespace Renrebex.Deployment
       {
         var name = valueSet.Attributes["id"].Value;
         var dictionary = new Dictionary<string,string>();
-        foreach (XmlNode parameter in valueSet.ChildNodes)
+        foreach (XmlNode parameter in valueSet.SelectNodes("*"))
         {
           var key = parameter.Attributes["parameter"].Value;
           var value = parameter.InnerText;

@@ -495,7 +495,7 @@ namespace Renrebex.Deployment
             var statsFile = Path.Combine(logOutputDir, DataflowName + ".statistics.log");
             var logFile = Path.Combine(logOutputDir, DataflowName + ".messages.log");
 
-            var etaskParams = string.Format(@"-x {0} -D ""{1}"" -p ""{2}"" -V {3} -l ""{4}""", this.DataflowName, PackagePath, this.ProjectName, this.ProjectVersion, statsFile );
+            var etaskParams = string.Format(@"-x ""{0}"" -D ""{1}"" -p ""{2}"" -V ""{3}"" -l ""{4}""", this.DataflowName, PackagePath, this.ProjectName, this.ProjectVersion, statsFile );
             if (!Directory.Exists(logOutputDir))
             {
                 System.IO.Directory.CreateDirectory(logOutputDir);
@@ -570,11 +570,12 @@ namespace Renrebex.Deployment
                 try
                 {
                     parameterizerProcess = Process.Start(parameterizerStartInfo);
-                    // Both streams are redirected and read one after the other before waiting, so
-                    // the output that reaches Last20Errors holds stdout followed by stderr, joined
-                    // by a single space.
+                    // Both streams are redirected and read together before waiting, so that neither
+                    // fills up; the output that reaches Last20Errors holds stdout followed by
+                    // stderr, joined by a single space.
+                    var standardError = parameterizerProcess.StandardError.ReadToEndAsync();
                     processingErrorString = parameterizerProcess.StandardOutput.ReadToEnd();
-                    processingErrorString = processingErrorString + " " + parameterizerProcess.StandardError.ReadToEnd();
+                    processingErrorString = processingErrorString + " " + standardError.Result;
                     do
                     {
                         if (!parameterizerProcess.HasExited)
@@ -837,7 +838,10 @@ namespace Renrebex.Deployment
 
             // Runs unconditionally, which regenerates the file even when the call above has just
             // created it.
-            ExecuteEflowSubst();
+            if (!ExecuteEflowSubst())
+            {
+                throw new Exception("Substitution file generation error.");
+            }
 
             // Apply string parameterization to refreshed properties.
             var xmlDoc = new XmlDocument { XmlResolver = null };
@@ -900,8 +904,9 @@ namespace Renrebex.Deployment
                         nodeList = node.SelectNodes("connect_params/param[@parameterized = \"true\"]");
                         SetParameterNames(node, xmlNode, properties, nodeList);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Logger.Warn("Exception occured while loading operators list.", ex);
                     }
                 }
             }
@@ -1056,7 +1061,7 @@ namespace Renrebex.Deployment
             var dataflow = ProjectName + DataflowNamePartsSep + ProjectVersion + DataflowNamePartsSep + DataflowName;
             var workingDir = DataflowDirectory;
             
-            string eflowsubstParams = string.Format(@"-x {0}", dataflow + ".rpx");
+            string eflowsubstParams = string.Format(@"-x ""{0}""", dataflow + ".rpx");
             Logger.DebugFormat("Starting eflowsubst. Parameters: {0}", eflowsubstParams);
             var eflowsubstStartInfo = new ProcessStartInfo(Path.Combine(_envVars["EXP_HOME"], @"bin\eflowsubst.exe"))
             {
@@ -1074,7 +1079,9 @@ namespace Renrebex.Deployment
             }
 
             var process = Process.Start(eflowsubstStartInfo);
-            // Blocks until eflowsubst exits; its redirected standard error is never read.
+            // Blocks until eflowsubst exits; its redirected standard error is read and dropped, so
+            // that it never fills up.
+            process.StandardError.ReadToEnd();
             do
             {
                 if (!process.HasExited)
@@ -1170,7 +1177,10 @@ namespace Renrebex.Deployment
         private IList<OperatorBase> GetQvOperators()
         {
             IList<OperatorBase> QVoperators = new List<OperatorBase>();
-            
+            // The watchers of an earlier call are replaced below.
+            Dispose();
+            _operatorWatchers.Clear();
+
             var document = new XmlDocument { XmlResolver = null };
             var fileToBeSearched = new List<string>();
 
@@ -1204,8 +1214,7 @@ namespace Renrebex.Deployment
                     }
                 }
 
-                // A change to the .rpx reloads both cached lists and raises OnDataflowChanged. The
-                // watcher is replaced on every call, so only the newest one is disposed.
+                // A change to the .rpx reloads both cached lists and raises OnDataflowChanged.
                 _dataflowWatcher = new FileWatcher<Dataflow>(RpxFileFullPath, this, d =>
                     {
                         this._parameterizableProperties = this.LoadParameterizableProperties();

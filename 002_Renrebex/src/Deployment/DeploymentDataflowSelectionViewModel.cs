@@ -413,8 +413,11 @@ namespace Renrebex.Deployment
 
         private void _packagesDirectory_OnDataflowChanged(object sender, EventArgs e)
         {
-            // The answer to the prompt is not read, so the tree is always reloaded.
-            MessageBox.Show(string.Format("Dataflow \"{0}\" has been changed. Do you want to reload the tree?", ((Dataflow)sender).DataflowName), "Question", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            // The tree is reloaded only when the user answers Yes.
+            if (MessageBox.Show(string.Format("Dataflow \"{0}\" has been changed. Do you want to reload the tree?", ((Dataflow)sender).DataflowName), "Question", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                return;
+            }
             // Refreshes every package in every folder, not only the one holding the changed
             // dataflow.
             this.PackagesDirectoryCollection.ToList().ForEach(pd => { pd.DeploymentPackages.ToList().ForEach(dp => { dp.Refresh(); }); });

@@ -100,13 +100,19 @@ namespace Renrebex.Deployment.Components
                                  Callback = BrowseCallbackProc
                              };
 
+                // The callback changes SelectedPath while the user browses.
+                var priorSelectedPath = SelectedPath;
                 pidlSelected = NativeMethods.SHBrowseForFolder(ref bi);
-                // On cancel, result stays false and SelectedPath keeps its prior value.
+                // On cancel, result stays false and SelectedPath gets its prior value back.
                 if (pidlSelected != IntPtr.Zero)
                 {
                     result = true;
                     NativeMethods.SHGetPathFromIDList(pidlSelected, selectedPath);
                     SelectedPath = selectedPath.ToString();
+                }
+                else
+                {
+                    SelectedPath = priorSelectedPath;
                 }
             }
             finally
