@@ -9,12 +9,12 @@ namespace QvQVXConnector {
     static QvxTableHeader() {
       Assembly assembly = Assembly.GetExecutingAssembly();
 
-      var schema1 = XmlSchema.Read(assembly.
+      var schema = XmlSchema.Read(assembly.
         GetManifestResourceStream("brivaTro.QlikViewQVXFiles.QvxTableHeader.xsd"),
         null);
 
       TableHeaderSchema = new XmlSchemaSet();
-      TableHeaderSchema.Add(schema1);
+      TableHeaderSchema.Add(schema);
       TableHeaderSchema.Compile();
     }
   }

@@ -20,136 +20,136 @@ namespace QvQVXConnector {
     /// The lock covers only starting the read. The transfer itself completes outside the lock.
     /// </summary>
     public override IAsyncResult BeginRead(byte[] buffer, int offset, int count, AsyncCallback callback, object state) {
-      bool b = false;
+      bool lockTaken = false;
       IAsyncResult retval;
       try {
         // The ref flag becomes true only once the lock is held, so finally never releases a lock
         // it does not own.
-        Monitor.Enter(this.baseStream, ref b);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         retval = this.baseStream.BeginRead(buffer, offset, count, callback, state);
       } finally {
-        if(b)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
       return retval;
     }
 
     public override IAsyncResult BeginWrite(byte[] buffer, int offset, int count, AsyncCallback callback, object state) {
-      bool b = false;
+      bool lockTaken = false;
       IAsyncResult retval;
       try {
-        Monitor.Enter(this.baseStream, ref b);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         retval = this.baseStream.BeginWrite(buffer, offset, count, callback, state);
       } finally {
-        if(b)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
       return retval;
     }
 
     public override int EndRead(IAsyncResult asyncResult) {
-      bool b = false;
+      bool lockTaken = false;
       int retval;
       try {
-        Monitor.Enter(this.baseStream, ref b);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         retval = this.baseStream.EndRead(asyncResult);
       } finally {
-        if(b)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
       return retval;
     }
 
     public override void EndWrite(IAsyncResult asyncResult) {
-      bool b = false;
+      bool lockTaken = false;
       try {
-        Monitor.Enter(this.baseStream, ref b);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         this.baseStream.EndWrite(asyncResult);
       } finally {
-        if(b)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
     }
 
     public override void Flush() {
-      bool b = false;
+      bool lockTaken = false;
       try {
-        Monitor.Enter(this.baseStream, ref b);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         this.baseStream.Flush();
       } finally {
-        if(b)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
     }
 
     public override int Read(byte[] bytes, int offset, int count) {
-      bool b = false;
+      bool lockTaken = false;
       int retval;
       try {
-        Monitor.Enter(this.baseStream, ref b);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         retval = this.baseStream.Read(bytes, offset, count);
       } finally {
-        if(b)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
       return retval;
     }
 
     public override int ReadByte() {
-      bool b = false;
+      bool lockTaken = false;
       int retval;
       try {
-        Monitor.Enter(this.baseStream, ref b);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         retval = this.baseStream.ReadByte();
       } finally {
-        if(b)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
       return retval;
     }
 
     public override long Seek(long offset, SeekOrigin origin) {
-      bool b = false;
+      bool lockTaken = false;
       long retval;
       try {
-        Monitor.Enter(this.baseStream, ref b);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         retval = this.baseStream.Seek(offset, origin);
       } finally {
-        if(b)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
       return retval;
     }
 
     public override void SetLength(long length) {
-      bool b = false;
+      bool lockTaken = false;
       try {
-        Monitor.Enter(this.baseStream, ref b);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         this.baseStream.SetLength(length);
       } finally {
-        if(b)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
     }
 
     public override void Write(byte[] bytes, int offset, int count) {
-      bool b = false;
+      bool lockTaken = false;
       try {
-        Monitor.Enter(this.baseStream, ref b);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         this.baseStream.Write(bytes, offset, count);
       } finally {
-        if(b)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
     }
 
     public override void WriteByte(byte b) {
-      bool e = false;
+      bool lockTaken = false;
       try {
-        Monitor.Enter(this.baseStream, ref e);
+        Monitor.Enter(this.baseStream, ref lockTaken);
         this.baseStream.WriteByte(b);
       } finally {
-        if(e)
+        if(lockTaken)
           Monitor.Exit(this.baseStream);
       }
     }
@@ -174,13 +174,13 @@ namespace QvQVXConnector {
 
     public override long Length {
       get {
-        bool b = false;
+        bool lockTaken = false;
         long retval;
         try {
-          Monitor.Enter(this.baseStream, ref b);
+          Monitor.Enter(this.baseStream, ref lockTaken);
           retval = this.baseStream.Length;
         } finally {
-          if(b)
+          if(lockTaken)
             Monitor.Exit(this.baseStream);
         }
         return retval;
@@ -189,24 +189,24 @@ namespace QvQVXConnector {
 
     public override long Position {
       get {
-        bool b = false;
+        bool lockTaken = false;
         long retval;
         try {
-          Monitor.Enter(this.baseStream, ref b);
+          Monitor.Enter(this.baseStream, ref lockTaken);
           retval = this.baseStream.Position;
         } finally {
-          if(b)
+          if(lockTaken)
             Monitor.Exit(this.baseStream);
         }
         return retval;
       }
       set {
-        bool b = false;
+        bool lockTaken = false;
         try {
-          Monitor.Enter(this.baseStream, ref b);
+          Monitor.Enter(this.baseStream, ref lockTaken);
           this.baseStream.Position = value;
         } finally {
-          if(b)
+          if(lockTaken)
             Monitor.Exit(this.baseStream);
         }
       }
