@@ -151,11 +151,11 @@ namespace QvQVXConnector
         }
         internal override System.Xml.Schema.XmlSchemaSet Schema { get { return RequestSchema; } }
 
-        public static new QvxRequest Parse(XmlReader data) {
+        public static QvxRequest Parse(XmlReader data) {
             return (QvxRequest)serializer.Deserialize(data);
         }
 
-        public static new QvxRequest Parse(XmlNode data) {
+        public static QvxRequest Parse(XmlNode data) {
             return Parse(new XmlNodeReader(data));
         }
     }
