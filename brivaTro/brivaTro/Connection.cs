@@ -179,7 +179,7 @@ namespace brivaTro
         /// Writes a reply to pipeSendCallback before any data goes on the pipe. Every failure
         /// leaves as a PleaseSendQvxReplyException, and unexpected ones become QVX_UNKNOWN_ERROR.
         /// </summary>
-        public void Execute(string wiqlQuery, string dataPipeName, string extraParamters, Action<QvxResult, string, string> pipeSendCallback)
+        public void Execute(string query, string dataPipeName, string extraParameters, Action<QvxResult, string, string> pipeSendCallback)
         {
             DataPipe dataPipe = null;
             try
@@ -197,21 +197,21 @@ namespace brivaTro
 
                 #region "Table and column description..."
 
-                if (wiqlQuery.StartsWith("TABLES", StringComparison.InvariantCultureIgnoreCase))
+                if (query.StartsWith("TABLES", StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (pipeSendCallback != null) pipeSendCallback(QvxResult.QVX_OK, null, null);
                     TransmitTablesList(dataPipe);
                     return;
                 }
 
-                if (wiqlQuery.StartsWith("COLUMNS", StringComparison.InvariantCultureIgnoreCase))
+                if (query.StartsWith("COLUMNS", StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (pipeSendCallback != null) pipeSendCallback(QvxResult.QVX_OK, null, null);
-                    object _;
+                    object tableName;
                     // TABLE_NAME comes from the extra parameters. If it is absent, null is passed,
                     // and only the field header and file separator are sent.
-                    ParseConnectionString(extraParamters ?? "").TryGetValue("TABLE_NAME", out _);
-                    TransmitColumnsList(dataPipe, (string)_);
+                    ParseConnectionString(extraParameters ?? "").TryGetValue("TABLE_NAME", out tableName);
+                    TransmitColumnsList(dataPipe, (string)tableName);
                     return;
                 }
 
@@ -222,12 +222,12 @@ namespace brivaTro
 
                 // Newlines are folded to spaces because "." in the pattern does not match "\n". A
                 // multi-line SELECT would otherwise fail to match.
-                wiqlQuery = wiqlQuery.Replace(Environment.NewLine, " ");
+                query = query.Replace(Environment.NewLine, " ");
                 // The column group is greedy, so the last " FROM " in the query splits columns
                 // from table name. Everything after it, trimmed, must exactly and case-sensitively
                 // equal an operator's FullName.
                 var re = new Regex(@"\s*SELECT\s+(?<ColumnsSelect>.*)\sFROM\s+(?<TblName>.*)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                var reMatches = re.Matches(wiqlQuery);
+                var reMatches = re.Matches(query);
 
                 if (reMatches.Count == 0)
                 {
@@ -303,14 +303,14 @@ namespace brivaTro
                     }
                 }
 
-                var re2 = Dataflow.PipeOutput(tblName, pipeStream);
+                var outputFound = Dataflow.PipeOutput(tblName, pipeStream);
                 pipeStream.Flush();
 
                 // The pipe is closed before the missing-output check, so the reader sees end of
                 // data either way.
                 dataPipe.Dispose();
 
-                if (!re2)
+                if (!outputFound)
                 {
                     throw new PleaseSendQvxReplyException(QvxResult.QVX_UNEXPECTED_END_OF_DATA,
                                                             string.Format("QlikView Renrebex execution failed to find output for table {0}.",
@@ -350,9 +350,7 @@ namespace brivaTro
         {
             Dictionary<string, object> result = new Dictionary<string, object>(StringComparer.InvariantCultureIgnoreCase);
 
-            string _strippedConnectionString = connectionString;
-
-            foreach (string statement in _strippedConnectionString.Split(';'))
+            foreach (string statement in connectionString.Split(';'))
             {
                 string trimmedStatement = statement.Trim();
                 if (!string.IsNullOrEmpty(trimmedStatement))
