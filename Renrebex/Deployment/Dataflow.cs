@@ -1105,12 +1105,11 @@ namespace Renrebex.Deployment
 
             var expHome = Environment.GetEnvironmentVariable("EXP_HOME");
             string qvBinPath = null;
-            string installRunningVersion = null;
 
-            installRunningVersion = Utils.GetInstallBasePath(this);
+            var installRunningVersion = Utils.GetInstallBasePath(this);
             if (string.IsNullOrEmpty(installRunningVersion))
             {
-                var message = string.Format("QlikView Renrebex Engine installation not found. The registry path was not found: HKLM/{0}/{1}/{2}", "Software", "renrebex-software", "studio");
+                var message = string.Format("QlikView Renrebex Engine installation not found. The registry path was not found: HKLM/{0}/{1}/{2}", RegistryConstants.RegistryValueNameSoftware, RegistryConstants.RenrebexSoftware, RegistryConstants.Studio);
                 Logger.Error(message);
                 throw new Exception(message);
             }

@@ -95,9 +95,8 @@ namespace Renrebex.Deployment
         /// example, adding a new path to a full list of 10 gives 11, and the oldest entry at the
         /// end is dropped.
         /// </summary>
-        private static void AddPathAsMruItem(StringCollection pathList, string path)
+        private static void AddPathAsMruItem(StringCollection recentPaths, string path)
         {
-            StringCollection recentPaths = pathList;
             if (recentPaths.Contains(path))
             {
                 recentPaths.Remove(path);

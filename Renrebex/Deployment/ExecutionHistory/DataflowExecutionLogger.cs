@@ -43,11 +43,11 @@ namespace Renrebex.Deployment.ExecutionHistory
                 using (Stream reader = new FileStream(_filePath, FileMode.OpenOrCreate))
                 using (XmlReader xmlReader = XmlReader.Create(reader, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
                 {
-                    var temp = fileInitialized ? (List<DataflowExecution>)serializer.Deserialize(xmlReader) : new List<DataflowExecution>();
+                    var loadedExecutions = fileInitialized ? (List<DataflowExecution>)serializer.Deserialize(xmlReader) : new List<DataflowExecution>();
                     // The list is only replaced after deserialization succeeds, so a failed read
                     // leaves earlier entries in place.
                     _dataflowExecutions.Clear();
-                    _dataflowExecutions.AddRange(temp);
+                    _dataflowExecutions.AddRange(loadedExecutions);
                 }
 
                 return true;
